@@ -1,0 +1,16 @@
+using WelneRio.Models.Domain;
+
+namespace WelneRio.Data.Repositories;
+
+public interface IInventarioRepository
+{
+    Task<int> GetSiguienteFolioReciboAsync();
+    Task<int> GetSiguienteFolioAjusteAsync();
+    Task<int> CrearReciboAsync(InventarioRecibo recibo);
+    Task<int> CrearAjusteAsync(InventarioAjuste ajuste);
+    Task<int> CrearHistorialAsync(InventarioHistorial historial);
+    Task<bool> ActualizarInventarioProductoAsync(int productoId, double nuevoInventario, int almacenId = 1);
+    Task<List<InventarioHistorial>> GetHistorialByProductoAsync(int productoId, int limite = 50);
+    Task<List<HistorialConProducto>> GetHistorialRecienteAsync(int limite = 20);
+    Task<bool> InsertarMovimientoDesdeCloudAsync(string codigo, string tipo, decimal cantidad, decimal? costo, string observaciones);
+}
