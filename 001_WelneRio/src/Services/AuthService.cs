@@ -42,7 +42,7 @@ public class AuthService : IAuthService
             }
 
             // 2. Verificar password contra cipher de Eleventa
-            if (!EleventaCipherService.Verificar(request.Password, usuario.Clave))
+            if (!CalvevoCipherService.Verificar(request.Password, usuario.Clave))
             {
                 _logger.LogWarning("Contraseña incorrecta para usuario: {Usuario}", request.Usuario);
                 return ApiResponse<LoginResponse>.Error("Usuario o contraseña incorrectos");

@@ -39,16 +39,16 @@ public class ConsumoService : IConsumoService
 
             var productos = rows.Select(r =>
             {
-                var consumoDiario = r.TotalVendido / diasPeriodo;
+                var consumoDiario = r.CantidadVendida / diasPeriodo;
                 var consumoSemanal = consumoDiario * 7;
                 var consumoMensual = consumoDiario * 30;
-                var diasStock = consumoDiario > 0 ? r.Inventario / consumoDiario : 9999;
+                var diasStock = consumoDiario > 0 ? r.InventarioActual / consumoDiario : 9999;
 
                 return new ConsumoProductoResponse
                 {
                     Codigo = r.Codigo,
                     Nombre = r.Nombre,
-                    ExistenciaActual = r.Inventario,
+                    ExistenciaActual = r.InventarioActual,
                     ConsumoDiario = Math.Round(consumoDiario, 2),
                     ConsumoSemanal = Math.Round(consumoSemanal, 2),
                     ConsumoMensual = Math.Round(consumoMensual, 2),
@@ -56,7 +56,7 @@ public class ConsumoService : IConsumoService
                     Velocidad = ClasificarVelocidad(consumoDiario),
                     InventarioMinimo = r.InventarioMinimo,
                     InventarioMaximo = r.InventarioMaximo,
-                    CostoUnitario = r.CostoUnitario,
+                    CostoUnitario = r.Costo,
                     DepartamentoId = r.DepartamentoId
                 };
             }).ToList();

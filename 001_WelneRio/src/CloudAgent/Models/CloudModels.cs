@@ -50,6 +50,53 @@ public class CatalogoItemResponse
     public decimal InvMaximo { get; set; }
 }
 
+// ==================== BATCHES (Local → Cloud) ====================
+
+public class ProductoBatchItem
+{
+    public string Codigo { get; set; } = "";
+    public string? Descripcion { get; set; }
+    public decimal PrecioVenta { get; set; }
+    public decimal Costo { get; set; }
+    public decimal Existencia { get; set; }
+    public int EleventaId { get; set; }
+    public bool UsaInventario { get; set; }
+    public string? Departamento { get; set; }
+    public string? Proveedor { get; set; }
+    public decimal InvMinimo { get; set; }
+    public decimal InvMaximo { get; set; }
+}
+
+public class VentaBatchItem
+{
+    public int EleventaId { get; set; }
+    public string Folio { get; set; } = "";
+    public DateTime Fecha { get; set; }
+    public decimal Subtotal { get; set; }
+    public decimal Impuestos { get; set; }
+    public decimal Total { get; set; }
+    public decimal Ganancia { get; set; }
+    public string? FormaPago { get; set; }
+    public bool Cancelada { get; set; }
+    public List<VentaArticuloBatchItem> Articulos { get; set; } = new();
+}
+
+public class VentaArticuloBatchItem
+{
+    public string? Codigo { get; set; }
+    public string? Descripcion { get; set; }
+    public decimal Cantidad { get; set; }
+    public decimal Precio { get; set; }
+    public decimal Ganancia { get; set; }
+}
+
+public class SyncBatchResponse
+{
+    public int Insertados { get; set; }
+    public int Actualizados { get; set; }
+    public int Errores { get; set; }
+}
+
 // ==================== STATUS & SYNC STATE ====================
 
 public class SyncStatusResponse

@@ -16,5 +16,5 @@ public interface IProductoRepository
     Task<int> CreateAsync(Producto producto);
     Task<int> GetNextIdAsync();
     Task<double> GetExistenciaRealAsync(int productoId, int almacenId = 1);
-    Task<Dictionary<string, (Producto producto, double existenciaReal)>> GetProductosConExistenciaBatchAsync(IEnumerable<string> codigos);
+    Task<Dictionary<string, (Producto Producto, double ExistenciaReal)>> GetProductosConExistenciaBatchAsync(IEnumerable<string> codigos);
 }

@@ -321,7 +321,7 @@ namespace WelneRio.Services.Implementations
                         productosInteligentes.Add(new ProductoReabastoResponse
                         {
                             Codigo = item.Codigo,
-                            Descripcion = item.Descripcion,
+                            Descripcion = item.Nombre,
                             ExistenciaActual = item.InventarioActual,
                             InventarioMinimo = item.InventarioMinimo,
                             InventarioMaximo = item.InventarioMaximo,

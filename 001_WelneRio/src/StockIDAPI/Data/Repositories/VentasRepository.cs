@@ -200,7 +200,7 @@ public class VentasRepository : IVentasRepository
     /// <summary>
     /// Obtiene productos más vendidos en un rango de fechas
     /// </summary>
-    public async Task<List<(string Codigo, string Nombre, double CantidadTotal, decimal TotalVentas, decimal TotalGanancia, string? Departamento)>> GetTopProductosVendidosAsync(DateTime desde, DateTime hasta, int limite = 10)
+    public async Task<List<(string Codigo, string Nombre, double CantidadVendida, decimal TotalVentas, decimal TotalGanancia, string? Departamento)>> GetTopProductosVendidosAsync(DateTime desde, DateTime hasta, int limite = 10)
     {
         var productos = new List<(string Codigo, string Nombre, double CantidadTotal, decimal TotalVentas, decimal TotalGanancia, string? Departamento)>();
         try
@@ -288,7 +288,7 @@ public class VentasRepository : IVentasRepository
     /// <summary>
     /// Obtiene tendencia diaria de ventas en un rango de fechas
     /// </summary>
-    public async Task<List<(DateTime Dia, decimal TotalVentas, decimal TotalGanancia, int NumTickets)>> GetTendenciaDiariaAsync(DateTime desde, DateTime hasta)
+    public async Task<List<(DateTime Fecha, decimal TotalVentas, decimal TotalGanancia, int NumeroTickets)>> GetTendenciaDiariaAsync(DateTime desde, DateTime hasta)
     {
         var resultado = new List<(DateTime Dia, decimal TotalVentas, decimal TotalGanancia, int NumTickets)>();
         try
@@ -613,7 +613,7 @@ public class VentasRepository : IVentasRepository
     /// <summary>
     /// Obtiene consumo de productos agrupado por código
     /// </summary>
-    public async Task<List<(string Codigo, string Nombre, double CantidadTotal, int DiasConVentas, double ExistenciaActual, double InvMinimo, double InvMaximo, decimal Costo, int? DepartamentoId, int? ProveedorId, string? ProveedorNombre)>> GetConsumoProductosAsync(DateTime desde, DateTime hasta, int limite = 50)
+    public async Task<List<(string Codigo, string Nombre, double CantidadVendida, int DiasConVentas, double InventarioActual, double InventarioMinimo, double InventarioMaximo, decimal Costo, int? DepartamentoId, int? ProveedorId, string? ProveedorNombre)>> GetConsumoProductosAsync(DateTime desde, DateTime hasta, int limite = 50)
     {
         var resultado = new List<(string Codigo, string Nombre, double CantidadTotal, int DiasConVentas, double ExistenciaActual, double InvMinimo, double InvMaximo, decimal Costo, int? DepartamentoId, int? ProveedorId, string? ProveedorNombre)>();
         try

@@ -375,7 +375,7 @@ public class ProductoRepository : IProductoRepository
         }
     }
 
-    public async Task<Dictionary<string, (Producto prod, double existencia)>> GetProductosConExistenciaBatchAsync(IEnumerable<string> codigos)
+    public async Task<Dictionary<string, (Producto Producto, double ExistenciaReal)>> GetProductosConExistenciaBatchAsync(IEnumerable<string> codigos)
     {
         var result = new Dictionary<string, (Producto, double)>(StringComparer.OrdinalIgnoreCase);
         var codigosList = codigos.Distinct().ToList();

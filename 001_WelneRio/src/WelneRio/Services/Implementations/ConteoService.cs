@@ -94,7 +94,7 @@ public class ConteoService : IConteoService
             return ApiResponse<ItemConteoResponse>.Error("Sesión de conteo no encontrada");
         }
 
-        if (sesion.Estado != EstadoConteo.EnProgreso)
+        if (sesion.Estado != EstadoConteo.Abierta)
         {
             return ApiResponse<ItemConteoResponse>.Error("La sesión de conteo no está abierta");
         }
@@ -232,7 +232,7 @@ public class ConteoService : IConteoService
             return ApiResponse<SesionConteoResponse>.Error("Sesión de conteo no encontrada");
         }
 
-        if (sesion.Estado != EstadoConteo.EnProgreso)
+        if (sesion.Estado != EstadoConteo.Abierta)
         {
             return ApiResponse<SesionConteoResponse>.Error("La sesión ya está cerrada");
         }

@@ -55,3 +55,26 @@ public class AplicarConteoRequest
     [StringLength(255)]
     public string Motivo { get; set; } = "Ajuste por conteo físico";
 }
+
+/// <summary>
+/// Request para crear una sesión de conteo
+/// </summary>
+public class CrearSesionConteoRequest
+{
+    /// <summary>
+    /// Nombre de la sesión de conteo
+    /// </summary>
+    [Required(ErrorMessage = "El nombre es requerido")]
+    [StringLength(100)]
+    public string Nombre { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Descripción de la sesión
+    /// </summary>
+    public string? Descripcion { get; set; }
+
+    /// <summary>
+    /// Departamento a contar (opcional, null = todos)
+    /// </summary>
+    public int? DepartamentoId { get; set; }
+}

@@ -132,3 +132,34 @@ public class ListaSesionesResponse
     /// </summary>
     public List<SesionConteoResponse> Sesiones { get; set; } = new();
 }
+
+/// <summary>
+/// Respuesta de la aplicación de diferencias de un conteo
+/// </summary>
+public class AplicarConteoResponse
+{
+    /// <summary>
+    /// ID de la sesión
+    /// </summary>
+    public int SesionId { get; set; }
+
+    /// <summary>
+    /// Productos ajustados correctamente
+    /// </summary>
+    public int ProductosAjustados { get; set; }
+
+    /// <summary>
+    /// Productos cuyo ajuste falló
+    /// </summary>
+    public int ProductosFallidos { get; set; }
+
+    /// <summary>
+    /// Valor total ajustado
+    /// </summary>
+    public decimal ValorAjustado { get; set; }
+
+    /// <summary>
+    /// Errores por producto
+    /// </summary>
+    public List<string> Errores { get; set; } = new();
+}

@@ -46,3 +46,18 @@ public class InitialSyncProgress
     /// </summary>
     public int SalesSent { get; set; }
 }
+
+/// <summary>
+/// Respuesta de /api/health: estado de la API, la base de datos, la licencia y la nube.
+/// </summary>
+public class HealthResponse
+{
+    public string Status { get; set; } = string.Empty;
+    public DateTime Timestamp { get; set; }
+    public string Version { get; set; } = string.Empty;
+    public bool DatabaseConnected { get; set; }
+    public string LicenseStatus { get; set; } = string.Empty;
+    public int LicenseDaysRemaining { get; set; }
+    public DateTime LicenseExpiration { get; set; }
+    public CloudHealthInfo? Cloud { get; set; }
+}

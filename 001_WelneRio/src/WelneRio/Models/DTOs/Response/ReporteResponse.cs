@@ -225,3 +225,44 @@ public class VentaDetalleResponse
     /// </summary>
     public List<VentaArticuloResponse> Articulos { get; set; } = new();
 }
+
+/// <summary>
+/// Producto vendido en el ranking de más vendidos
+/// </summary>
+public class ProductoVendidoResponse
+{
+    public int Posicion { get; set; }
+    public string Codigo { get; set; } = string.Empty;
+    public string Nombre { get; set; } = string.Empty;
+    public double CantidadVendida { get; set; }
+    public decimal TotalVentas { get; set; }
+    public decimal TotalGanancia { get; set; }
+    public string? Departamento { get; set; }
+}
+
+/// <summary>
+/// Desglose de ventas por forma de pago
+/// </summary>
+public class DesglosePagosResponse
+{
+    public decimal Efectivo { get; set; }
+    public decimal Tarjeta { get; set; }
+    public decimal Transferencia { get; set; }
+    public decimal Vales { get; set; }
+    public decimal Credito { get; set; }
+    public decimal Cheque { get; set; }
+    public decimal Total { get; set; }
+}
+
+/// <summary>
+/// Artículo del detalle de una venta
+/// </summary>
+public class VentaArticuloResponse
+{
+    public string Codigo { get; set; } = string.Empty;
+    public string Nombre { get; set; } = string.Empty;
+    public double Cantidad { get; set; }
+    public decimal PrecioUnitario { get; set; }
+    public decimal Total { get; set; }
+    public decimal Ganancia { get; set; }
+}
