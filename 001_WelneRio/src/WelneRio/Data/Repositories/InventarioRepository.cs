@@ -393,7 +393,7 @@ public class InventarioRepository : IInventarioRepository
                 Descripcion = reader.IsDBNull(reader.GetOrdinal("DESCRIPCION")) ? null : reader.GetString(reader.GetOrdinal("DESCRIPCION")),
                 Fecha = reader.GetDateTime(reader.GetOrdinal("CUANDO_FUE")),
                 Cantidad = reader.GetFloat(reader.GetOrdinal("CANTIDAD")),
-                Tipo = reader.GetString(reader.GetOrdinal("TIPO"))
+                Tipo = reader.GetString(reader.GetOrdinal("TIPO")).Trim()
             });
         }
 
