@@ -338,8 +338,8 @@ namespace WelneRio.Manager
             {
                 Path.Combine(exeDir, "StockIDAPI.exe"),
                 Path.Combine(configDir, "StockIDAPI.exe"),
-                Path.Combine(configDir, "bin", "Release", "net8.0", "win-x64", "publish", "StockIDAPI.exe"),
-                Path.Combine(configDir, "bin", "Debug", "net8.0", "StockIDAPI.exe"),
+                Path.Combine(configDir, "bin", "Release", "net10.0", "win-x64", "publish", "StockIDAPI.exe"),
+                Path.Combine(configDir, "bin", "Debug", "net10.0", "StockIDAPI.exe"),
             };
 
             foreach (var path in paths)

@@ -1,0 +1,6 @@
+namespace WelneRio.Manager
+{
+    public partial class App : System.Windows.Application
+    {
+    }
+}
