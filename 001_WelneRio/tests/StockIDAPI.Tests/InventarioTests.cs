@@ -20,6 +20,7 @@ public class InventarioTests : IClassFixture<ApiFactory>
         // (10 × 10 + 30 × 14) / 40 = 13
         Assert.Equal(13m, await Db.EscalarAsync(@"SELECT FIRST 1 h.COSTO_DESPUES FROM INVENTARIO_HISTORIAL h
             JOIN PRODUCTOS p ON p.ID = h.PRODUCTO_ID WHERE p.CODIGO = @C AND h.RECIBO_INVENTARIO_ID IS NOT NULL", ("@C", codigo)));
+        Assert.Equal(13m, (await _cliente.GetJsonAsync($"/api/productos/{codigo}"))["data"]!["costo"]!.GetValue<decimal>());
 
         var sinProducto = await _cliente.PostAsJsonAsync("/api/inventario/entrada", new { codigo = "NO-EXISTE", cantidad = 1 });
         Assert.Equal(HttpStatusCode.BadRequest, sinProducto.StatusCode);

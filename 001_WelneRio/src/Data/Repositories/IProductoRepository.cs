@@ -11,7 +11,7 @@ public interface IProductoRepository
     Task<List<Producto>> BuscarAsync(string termino, int limite = 50);
     Task<List<Producto>> GetProductosBajoStockAsync();
     Task<bool> UpdateInventarioAsync(int productoId, double nuevoInventario);
-    Task<bool> UpdatePreciosAsync(int productoId, decimal? costo, decimal? precioVenta, string descripcion);
+    Task<bool> UpdatePreciosAsync(int productoId, decimal? costo, decimal? precioVenta, string? descripcion);
     Task<bool> ExisteAsync(string codigo);
     Task<int> CreateAsync(Producto producto);
     Task<int> GetNextIdAsync();

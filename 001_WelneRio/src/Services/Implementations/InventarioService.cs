@@ -73,6 +73,10 @@ public class InventarioService : IInventarioService
 
             // 3. Actualizar inventario del producto
             await _inventarioRepository.ActualizarInventarioProductoAsync(producto.Id, nuevoInventario, 1);
+
+            // 4. Con costo informado, el costo del producto pasa al promedio ponderado
+            if (request.Costo.HasValue)
+                await _productoRepository.UpdatePreciosAsync(producto.Id, costoDespues, null, null);
             _syncQueue.Enqueue("producto", request.Codigo, "upsert");
 
             _logger.LogInformation("Recepción procesada: {Codigo}, Folio: {Folio}, Cantidad: {Cantidad}, Inventario: {InvAnterior} -> {NuevoInv}",
