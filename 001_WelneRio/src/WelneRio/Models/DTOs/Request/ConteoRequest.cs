@@ -65,7 +65,6 @@ public class CrearSesionConteoRequest
     /// Nombre de la sesión de conteo
     /// </summary>
     [Required(ErrorMessage = "El nombre es requerido")]
-    [StringLength(100)]
     public string Nombre { get; set; } = string.Empty;
 
     /// <summary>
