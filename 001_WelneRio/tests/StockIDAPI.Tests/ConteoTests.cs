@@ -48,6 +48,8 @@ public class ConteoTests : IClassFixture<ApiFactory>
         Assert.Equal(2, aplicado["productosAjustados"]!.GetValue<int>());
         Assert.Equal(8, await _cliente.InventarioAsync(faltante));
         Assert.Equal(4, await _cliente.InventarioAsync(sobrante));
+        // Una sesión aplicada conserva las diferencias que registró
+        Assert.Equal(-6m + 5m, (await _cliente.GetJsonAsync($"/api/conteo/{id}/diferencias"))["data"]!["valorDiferenciaTotal"]!.GetValue<decimal>());
 
         var otraVez = await _cliente.PostAsJsonAsync($"/api/conteo/{id}/aplicar", new { aplicarTodo = true });
         Assert.Equal(HttpStatusCode.BadRequest, otraVez.StatusCode);
@@ -67,5 +69,19 @@ public class ConteoTests : IClassFixture<ApiFactory>
         Assert.Equal(HttpStatusCode.BadRequest, (await _cliente.PostAsJsonAsync($"/api/conteo/{id}/aplicar", new { })).StatusCode);
         Assert.Equal(10, await _cliente.InventarioAsync(codigo));
         Assert.Equal(HttpStatusCode.NotFound, (await _cliente.GetAsync("/api/conteo/999999")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Archivo_de_conteos_ilegible_se_conserva_al_guardar()
+    {
+        // Una escritura cortada deja conteos.json a medias
+        var archivo = Path.Combine(AppContext.BaseDirectory, "data", "conteos.json");
+        const string cortado = "{\"Sesiones\": [{\"Id\": 1, \"Nombre\": \"Pasi";
+        await File.WriteAllTextAsync(archivo, cortado);
+
+        using var api = new ApiFactory();
+        await api.CreateClient().PostJsonAsync("/api/conteo", new { nombre = "Después del corte" });
+
+        Assert.Equal(cortado, await File.ReadAllTextAsync(archivo + ".bak"));
     }
 }

@@ -57,6 +57,8 @@ public class ConteoRepository : IConteoRepository
                 }
                 catch
                 {
+                    // Archivo ilegible (p. ej. una escritura cortada): se aparta para que el próximo guardado no borre las sesiones
+                    File.Copy(_dataPath, _dataPath + ".bak", true);
                     _sesiones = new List<SesionConteo>();
                 }
             }

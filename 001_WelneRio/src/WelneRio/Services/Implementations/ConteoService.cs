@@ -184,21 +184,25 @@ public class ConteoService : IConteoService
             return ApiResponse<DiferenciasConteoResponse>.Error("Sesión de conteo no encontrada");
         }
 
-        // Refrescar existencias del sistema para cada item (OPTIMIZADO)
-        var codigos = sesion.Items.Select(i => i.CodigoBarras).Where(c => !string.IsNullOrEmpty(c));
-        var productosConExistencia = await _productoRepository.GetProductosConExistenciaBatchAsync(codigos);
-
-        foreach (var item in sesion.Items)
+        // Refrescar existencias del sistema para cada item (OPTIMIZADO), solo con la sesión abierta:
+        // una sesión cerrada o aplicada conserva las diferencias que registró
+        if (sesion.Estado == EstadoConteo.Abierta)
         {
-            if (productosConExistencia.TryGetValue(item.CodigoBarras, out var info))
-            {
-                item.CantidadSistema = (decimal)info.ExistenciaReal;
-                item.CostoUnitario = info.Producto.Costo;
-            }
-        }
+            var codigos = sesion.Items.Select(i => i.CodigoBarras).Where(c => !string.IsNullOrEmpty(c));
+            var productosConExistencia = await _productoRepository.GetProductosConExistenciaBatchAsync(codigos);
 
-        // Guardar cambios en la BD
-        await _conteoRepository.UpdateSesionAsync(sesion);
+            foreach (var item in sesion.Items)
+            {
+                if (productosConExistencia.TryGetValue(item.CodigoBarras, out var info))
+                {
+                    item.CantidadSistema = (decimal)info.ExistenciaReal;
+                    item.CostoUnitario = info.Producto.Costo;
+                }
+            }
+
+            // Guardar cambios en la BD
+            await _conteoRepository.UpdateSesionAsync(sesion);
+        }
 
         var itemsConDiferencia = sesion.Items.Where(i => i.Diferencia > 0).ToList();
         var itemsConFaltante = sesion.Items.Where(i => i.Diferencia < 0).ToList();
