@@ -37,6 +37,10 @@ public class InventarioTests : IClassFixture<ApiFactory>
 
         await _cliente.PostJsonAsync("/api/inventario/ajuste", new { codigo, cantidad = -5, motivo = "Merma" });
         Assert.Equal(0, await _cliente.InventarioAsync(codigo));
+
+        // Ajuste positivo con costo: el costo del producto pasa al promedio ponderado
+        await _cliente.PostJsonAsync("/api/inventario/ajuste", new { codigo, cantidad = 4, motivo = "Compra extra", costo = 12m });
+        Assert.Equal(12m, (await _cliente.GetJsonAsync($"/api/productos/{codigo}"))["data"]!["costo"]!.GetValue<decimal>());
     }
 
     [Fact]

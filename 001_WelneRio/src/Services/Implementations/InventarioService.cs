@@ -153,6 +153,10 @@ public class InventarioService : IInventarioService
 
             // 3. Actualizar inventario del producto
             await _inventarioRepository.ActualizarInventarioProductoAsync(producto.Id, nuevoInventario, 1);
+
+            // 4. Ajuste positivo con costo: el costo del producto pasa al promedio ponderado
+            if (request.Cantidad > 0 && request.Costo.HasValue)
+                await _productoRepository.UpdatePreciosAsync(producto.Id, costoDespues, null, null);
             _syncQueue.Enqueue("producto", request.Codigo, "upsert");
 
             _logger.LogInformation("Ajuste procesado: {Codigo}, Folio: {Folio}, Cantidad: {Cantidad}, Motivo: {Motivo}, Inventario: {InvAnterior} -> {NuevoInv}",
