@@ -16,6 +16,8 @@ public class ConsumoTests : IClassFixture<ApiFactory>
         await Db.InsertarVentaAsync(lento, 30, 5m, 10m, DateTime.Now.AddDays(-1));
         await Db.InsertarVentaAsync(rapido, 90, 5m, 10m, DateTime.Now.AddDays(-2));
         await Db.InsertarVentaAsync(rapido, 500, 5m, 10m, DateTime.Now.AddDays(-40)); // fuera del periodo
+        await Db.EjecutarAsync("INSERT INTO INVENTARIO_BALANCES (PRODUCTO_ID, ALMACEN_ID, CANTIDAD_ACTUAL) SELECT ID, 2, 7 FROM PRODUCTOS WHERE CODIGO = @C",
+            ("@C", rapido)); // otro almacén: no duplica el producto ni cambia su existencia
 
         var ranking = (await _cliente.GetJsonAsync("/api/consumo/productos?periodo=mes&limite=200"))["data"]!;
         Assert.Equal("30 días", ranking["periodoAnalisis"]!.GetValue<string>());

@@ -51,6 +51,9 @@ public class ProductosTests : IClassFixture<ApiFactory>
         var sinMaximo = await _cliente.CrearProductoAsync(inventario: 1, minimo: 4);
         var enMinimo = await _cliente.CrearProductoAsync(inventario: 4, minimo: 4);
         var suficiente = await _cliente.CrearProductoAsync(inventario: 9, minimo: 4);
+        // Existencia en otro almacén: el reabasto se juzga con el almacén 1, una fila por producto
+        await Db.EjecutarAsync("INSERT INTO INVENTARIO_BALANCES (PRODUCTO_ID, ALMACEN_ID, CANTIDAD_ACTUAL) SELECT ID, 2, 3 FROM PRODUCTOS WHERE CODIGO = @C",
+            ("@C", conMaximo));
 
         var reabasto = (await _cliente.GetJsonAsync("/api/productos/reabasto"))["data"]!["productos"]!.AsArray();
         double Sugerida(string codigo) => reabasto.Single(p => p!["codigo"]!.GetValue<string>() == codigo)!["cantidadSugerida"]!.GetValue<double>();

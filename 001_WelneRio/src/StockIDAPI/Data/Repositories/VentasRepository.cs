@@ -635,7 +635,7 @@ public class VentasRepository : IVentasRepository
                 FROM VENTATICKETS_ARTICULOS va
                 INNER JOIN VENTATICKETS vt ON vt.ID = va.TICKET_ID
                 LEFT JOIN PRODUCTOS p ON p.CODIGO = va.PRODUCTO_CODIGO AND p.ELIMINADO_EN IS NULL
-                LEFT JOIN INVENTARIO_BALANCES ib ON ib.PRODUCTO_ID = p.ID
+                LEFT JOIN INVENTARIO_BALANCES ib ON ib.PRODUCTO_ID = p.ID AND ib.ALMACEN_ID = 1
                 LEFT JOIN PROVEEDORES prov ON prov.ID = p.PROVID
                 WHERE vt.VENDIDO_EN >= @Desde AND vt.VENDIDO_EN <= @Hasta
                     AND vt.ESTA_CANCELADO = 'f' AND vt.ACTIVO = 't'

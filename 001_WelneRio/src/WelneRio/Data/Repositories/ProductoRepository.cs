@@ -187,7 +187,7 @@ public class ProductoRepository : IProductoRepository
                 SELECT p.*, COALESCE(ib.CANTIDAD_ACTUAL, 0) AS INVENTARIO_REAL,
                        prov.NOMBRE AS PROVEEDOR_NOMBRE
                 FROM PRODUCTOS p
-                LEFT JOIN INVENTARIO_BALANCES ib ON ib.PRODUCTO_ID = p.ID
+                LEFT JOIN INVENTARIO_BALANCES ib ON ib.PRODUCTO_ID = p.ID AND ib.ALMACEN_ID = 1
                 LEFT JOIN PROVEEDORES prov ON prov.ID = p.PROVID
                 WHERE p.ELIMINADO_EN IS NULL
                   AND p.USA_INVENTARIO = 't'
