@@ -56,6 +56,8 @@ public class VentasTests : IClassFixture<ApiFactory>
         Assert.Equal(80m, utilidad["ganancia"]!.GetValue<decimal>());
         Assert.Equal(32, utilidad["margenPorcentaje"]!.GetValue<double>());
         Assert.Equal(40m, utilidad["gananciaPorTicket"]!.GetValue<decimal>());
+        // Una fecha final sin hora incluye todo ese día
+        Assert.Equal(80m, (await _cliente.GetJsonAsync($"/api/ventas/utilidad?desde={fecha}&hasta={fecha}"))["data"]!["ganancia"]!.GetValue<decimal>());
 
         var porHora = (await _cliente.GetJsonAsync($"/api/ventas/por-hora?fecha={fecha}"))["data"]!.AsArray();
         Assert.Equal(new[] { (10, 100m, "10:00 AM"), (15, 150m, "3:00 PM") }, porHora.Select(h =>

@@ -100,7 +100,8 @@ public class VentasController : ControllerBase
         [FromQuery] DateTime? hasta = null)
     {
         var fechaInicio = desde ?? DateTime.Now.Date;
-        var fechaFin = hasta ?? DateTime.Now.Date.AddDays(1).AddSeconds(-1);
+        // Una fecha sin hora incluye todo ese día
+        var fechaFin = hasta?.TimeOfDay == TimeSpan.Zero ? hasta.Value.AddDays(1).AddSeconds(-1) : hasta ?? DateTime.Now.Date.AddDays(1).AddSeconds(-1);
 
         _logger.LogInformation("Obteniendo utilidad: {Desde} a {Hasta}", fechaInicio, fechaFin);
 
@@ -207,7 +208,8 @@ public class VentasController : ControllerBase
         [FromQuery] DateTime? hasta = null)
     {
         var fechaInicio = desde ?? DateTime.Now.Date;
-        var fechaFin = hasta ?? DateTime.Now.Date.AddDays(1).AddSeconds(-1);
+        // Una fecha sin hora incluye todo ese día
+        var fechaFin = hasta?.TimeOfDay == TimeSpan.Zero ? hasta.Value.AddDays(1).AddSeconds(-1) : hasta ?? DateTime.Now.Date.AddDays(1).AddSeconds(-1);
 
         _logger.LogInformation("Obteniendo ventas por turno: {Desde} a {Hasta}", fechaInicio, fechaFin);
 
@@ -289,7 +291,8 @@ public class VentasController : ControllerBase
         [FromQuery] DateTime? hasta = null)
     {
         var fechaInicio = desde ?? DateTime.Now.Date;
-        var fechaFin = hasta ?? DateTime.Now.Date.AddDays(1).AddSeconds(-1);
+        // Una fecha sin hora incluye todo ese día
+        var fechaFin = hasta?.TimeOfDay == TimeSpan.Zero ? hasta.Value.AddDays(1).AddSeconds(-1) : hasta ?? DateTime.Now.Date.AddDays(1).AddSeconds(-1);
 
         _logger.LogInformation("Obteniendo desglose de pagos: {Desde} a {Hasta}", fechaInicio, fechaFin);
 
