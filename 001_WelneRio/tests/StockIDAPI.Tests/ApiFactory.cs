@@ -35,7 +35,7 @@ public class ApiFactory : WebApplicationFactory<Program>
 /// </summary>
 public static class Db
 {
-    private static readonly string Conexion =
+    public static readonly string Conexion =
         $"Server=localhost;Port=3050;Database={ApiFactory.BaseDatos};User=SYSDBA;Password=masterkey;Charset=ISO8859_1;Pooling=false";
 
     private static int _siguienteId = (int)(DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond % 100_000) * 1000;

@@ -2,7 +2,12 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json.Nodes;
+using FirebirdSql.Data.FirebirdClient;
+using Microsoft.AspNetCore.TestHost;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using WelneRio.CloudAgent;
+using WelneRio.CloudAgent.Jobs;
 
 namespace StockIDAPI.Tests;
 
@@ -150,6 +155,63 @@ public class CloudAgentTests : IClassFixture<CloudFixture>
         var agente = new HttpRequestMessage(HttpMethod.Get, CloudFixture.CloudUrl + "/api/agent/movimientos/pendientes");
         agente.Headers.Add("X-Api-Key", CloudFixture.ApiKey);
         Assert.Empty((await (await _nube.Portal.SendAsync(agente)).JsonAsync())["data"]!.AsArray());
+    }
+
+    [Fact]
+    public async Task Traspaso_con_un_producto_bloqueado_por_el_POS_se_aplica_una_sola_vez()
+    {
+        var libre = await _nube.Cliente.CrearProductoAsync(inventario: 10, prefijo: "L");
+        var bloqueado = await _nube.Cliente.CrearProductoAsync(inventario: 10, prefijo: "B");
+
+        // Una venta del POS en curso tiene bloqueado el segundo producto
+        await using var pos = new FbConnection(Db.Conexion);
+        await pos.OpenAsync();
+        await using var venta = await pos.BeginTransactionAsync();
+        await using var vender = new FbCommand("UPDATE PRODUCTOS SET DINVENTARIO = DINVENTARIO - 1 WHERE CODIGO = @C", pos, venta);
+        vender.Parameters.AddWithValue("@C", bloqueado);
+        await vender.ExecuteNonQueryAsync();
+
+        await _nube.Portal.PostJsonAsync($"/api/portal/sucursales/{CloudFixture.SucursalId}/traspasos",
+            new { tipo = "entrada", articulos = new[] { new { codigo = libre, cantidad = 2 }, new { codigo = bloqueado, cantidad = 3 } } });
+        await CloudFixture.EsperarAsync("el primer artículo aplicado", async () => await _nube.Cliente.InventarioAsync(libre) == 12);
+        await Task.Delay(1500);
+        await venta.CommitAsync();
+
+        await CloudFixture.EsperarAsync("el traspaso confirmado", async () => (await _nube.SucursalAsync())["traspasosPendientes"]!.GetValue<int>() == 0);
+        Assert.Equal(12, await _nube.Cliente.InventarioAsync(libre));
+        Assert.Equal(10 - 1 + 3, await _nube.Cliente.InventarioAsync(bloqueado));
+        Assert.Equal(1, Convert.ToInt32(await Db.EscalarAsync(@"SELECT COUNT(*) FROM INVENTARIO_HISTORIAL h JOIN PRODUCTOS p ON p.ID = h.PRODUCTO_ID
+            WHERE p.CODIGO = @C AND h.DESCRIPCION STARTING WITH 'Traspaso'", ("@C", bloqueado))));
+    }
+
+    [Fact]
+    public async Task Productos_de_un_full_scan_fallido_se_reenvian_en_el_siguiente()
+    {
+        var codigo = Db.NuevoCodigo("F");
+        await Db.EjecutarAsync("INSERT INTO PRODUCTOS (ID, CODIGO, DESCRIPCION, PCOSTO, PVENTA) VALUES (GEN_ID(GEN_PRODUCTOS_ID, 1), @C, 'Del POS', 5, 8)",
+            ("@C", codigo));
+        var estado = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+
+        // Dos full scans con su propio estado: el primero con el cloud caído, el segundo con el stand-in
+        async Task FullScanAsync(string cloudUrl)
+        {
+            using var api = new ApiFactory { Settings = { ["Cloud:CloudUrl"] = cloudUrl, ["Cloud:MaxRetries"] = "1" } };
+            using var agente = api.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton(new SyncStateDb(estado, true))));
+            using var scope = agente.Services.CreateScope();
+            scope.ServiceProvider.GetRequiredService<SyncStateDb>().SetState("LastProductFullScan", ""); // el full scan toca ya
+            await scope.ServiceProvider.GetRequiredService<ProductSyncJob>().ExecuteAsync(CancellationToken.None);
+        }
+        await FullScanAsync("http://127.0.0.1:1");
+        await FullScanAsync(CloudFixture.CloudUrl);
+
+        Assert.NotNull(Producto(await _nube.SucursalAsync(), codigo));
+    }
+
+    [Fact]
+    public async Task Sync_inicial_cancelada_no_queda_completada()
+    {
+        using var scope = _nube.Api.Services.CreateScope();
+        Assert.False(await scope.ServiceProvider.GetRequiredService<InitialSyncJob>().ExecuteAsync(new CancellationToken(true)));
     }
 
     [Fact]

@@ -50,8 +50,12 @@ public class TraspasoPullJob
                 {
                     foreach (var art in traspaso.Articulos)
                     {
+                        // Un artículo ya aplicado en un intento anterior (sin ACK) no se aplica otra vez
+                        var clave = $"Traspaso{traspaso.Id}:{traspaso.Articulos.IndexOf(art)}";
+                        if (_stateDb.GetState(clave) != null) continue;
                         await _inventarioRepo.InsertarMovimientoDesdeCloudAsync(art.Codigo, "ajuste", -art.Cantidad, art.Costo,
                             $"Traspaso salida #{traspaso.Id}");
+                        _stateDb.SetState(clave, "aplicado");
                     }
                     accion = "salida_ejecutada";
                 }
@@ -59,8 +63,11 @@ public class TraspasoPullJob
                 {
                     foreach (var art in traspaso.Articulos)
                     {
+                        var clave = $"Traspaso{traspaso.Id}:{traspaso.Articulos.IndexOf(art)}";
+                        if (_stateDb.GetState(clave) != null) continue;
                         await _inventarioRepo.InsertarMovimientoDesdeCloudAsync(art.Codigo, "entrada", art.Cantidad, art.Costo,
                             $"Traspaso entrada #{traspaso.Id}");
+                        _stateDb.SetState(clave, "aplicado");
                     }
                     accion = "entrada_ejecutada";
                 }

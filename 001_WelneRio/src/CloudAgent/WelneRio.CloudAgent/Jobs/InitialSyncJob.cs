@@ -156,6 +156,9 @@ public class InitialSyncJob
             if (ventas.Count < batchSize) break;
         }
 
+        // Cancelado (el servicio se detiene): no se marca como completada, se retoma en el siguiente arranque
+        if (ct.IsCancellationRequested) return false;
+
         // ─── Finalizar ───
         _stateDb.SetState("InitialSyncCompleted", true.ToString());
         _stateDb.SetState("LastProductSync", DateTime.UtcNow.ToString("O"));

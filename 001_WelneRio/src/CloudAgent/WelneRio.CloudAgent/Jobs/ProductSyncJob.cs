@@ -157,7 +157,7 @@ public class ProductSyncJob
                 var hashInput = BuildHashInput(item);
                 var hash = ComputeHash(hashInput);
 
-                if (_stateDb.HasHashChanged(codigo, hash))
+                if (_stateDb.GetHash(codigo) != hash)
                 {
                     pendingBatch.Add(item);
                     totalChanged++;
@@ -215,6 +215,9 @@ public class ProductSyncJob
         }
         _logger.LogInformation("Productos batch: enviados={Count}, insertados={Ins}, actualizados={Upd}, errores={Err}",
             batch.Count, result.Insertados, result.Actualizados, result.Errores);
+        // El hash se guarda solo cuando el cloud recibió el producto: si falla, el siguiente scan lo reenvía
+        foreach (var item in batch)
+            _stateDb.SetHash(item.Codigo, ComputeHash(BuildHashInput(item)));
         return true;
     }
 

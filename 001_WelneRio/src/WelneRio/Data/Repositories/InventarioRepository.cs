@@ -58,15 +58,15 @@ public class InventarioRepository : IInventarioRepository
     /// <summary>
     /// Crear recibo de inventario (entrada)
     /// </summary>
-    public async Task<int> CrearReciboAsync(InventarioRecibo recibo)
+    public async Task<int> CrearReciboAsync(InventarioRecibo recibo, FbTransaction? transaccion = null)
     {
-        using var connection = await _context.CreateConnectionAsync();
+        using var connection = transaccion == null ? await _context.CreateConnectionAsync() : null;
         const string sql = @"
             INSERT INTO INVENTARIO_RECIBOS (FOLIO, RECIBIDO_EN, ORDEN_DE_COMPRA_ID, CAJA_ID, USUARIO_ID, ALMACEN_ID)
             VALUES (@Folio, @RecibidoEn, @OrdenDeCompraId, @CajaId, @UsuarioId, @AlmacenId)
             RETURNING ID";
 
-        using var command = new FbCommand(sql, connection);
+        using var command = new FbCommand(sql, connection ?? transaccion!.Connection, transaccion);
         command.Parameters.AddWithValue("@Folio", recibo.Folio);
         command.Parameters.AddWithValue("@RecibidoEn", recibo.RecibidoEn);
         command.Parameters.AddWithValue("@OrdenDeCompraId", (object?)recibo.OrdenDeCompraId ?? DBNull.Value);
@@ -81,15 +81,15 @@ public class InventarioRepository : IInventarioRepository
     /// <summary>
     /// Crear ajuste de inventario (salida)
     /// </summary>
-    public async Task<int> CrearAjusteAsync(InventarioAjuste ajuste)
+    public async Task<int> CrearAjusteAsync(InventarioAjuste ajuste, FbTransaction? transaccion = null)
     {
-        using var connection = await _context.CreateConnectionAsync();
+        using var connection = transaccion == null ? await _context.CreateConnectionAsync() : null;
         const string sql = @"
             INSERT INTO INVENTARIO_AJUSTES (FOLIO, CUANDO_FUE, PRODUCTO_ID, CANTIDAD, COSTO_UNITARIO, DESCRIPCION, MOTIVO, CAJA_ID, USUARIO_ID, ALMACEN_ID)
             VALUES (@Folio, @CuandoFue, @ProductoId, @Cantidad, @CostoUnitario, @Descripcion, @Motivo, @CajaId, @UsuarioId, @AlmacenId)
             RETURNING ID";
 
-        using var command = new FbCommand(sql, connection);
+        using var command = new FbCommand(sql, connection ?? transaccion!.Connection, transaccion);
         command.Parameters.AddWithValue("@Folio", ajuste.Folio);
         command.Parameters.AddWithValue("@CuandoFue", ajuste.CuandoFue);
         command.Parameters.AddWithValue("@ProductoId", ajuste.ProductoId);
@@ -108,9 +108,9 @@ public class InventarioRepository : IInventarioRepository
     /// <summary>
     /// Crear registro en historial de inventario
     /// </summary>
-    public async Task<int> CrearHistorialAsync(InventarioHistorial historial)
+    public async Task<int> CrearHistorialAsync(InventarioHistorial historial, FbTransaction? transaccion = null)
     {
-        using var connection = await _context.CreateConnectionAsync();
+        using var connection = transaccion == null ? await _context.CreateConnectionAsync() : null;
         const string sql = @"
             INSERT INTO INVENTARIO_HISTORIAL
             (PRODUCTO_ID, CUANDO_FUE, CANTIDAD_ANTERIOR, CANTIDAD, DESCRIPCION, COSTO_UNITARIO, COSTO_DESPUES,
@@ -120,7 +120,7 @@ public class InventarioRepository : IInventarioRepository
              @AjusteId, @ReciboInventarioId, @VentaId, @TransferenciaId, @CajaId, @UsuarioId, @AlmacenId, @VentaPorKit)
             RETURNING ID";
 
-        using var command = new FbCommand(sql, connection);
+        using var command = new FbCommand(sql, connection ?? transaccion!.Connection, transaccion);
         command.Parameters.AddWithValue("@ProductoId", historial.ProductoId);
         command.Parameters.AddWithValue("@CuandoFue", historial.CuandoFue);
         command.Parameters.AddWithValue("@CantidadAnterior", historial.CantidadAnterior);
@@ -143,11 +143,14 @@ public class InventarioRepository : IInventarioRepository
 
     /// <summary>
     /// Actualizar balance de inventario en INVENTARIO_BALANCES
+    /// (dentro de la transacción del llamador si la pasa; si no, en una propia)
     /// </summary>
-    public async Task<bool> ActualizarInventarioProductoAsync(int productoId, double nuevoInventario, int almacenId = 1)
+    public async Task<bool> ActualizarInventarioProductoAsync(int productoId, double nuevoInventario, int almacenId = 1, FbTransaction? transaccion = null)
     {
-        using var connection = await _context.CreateConnectionAsync();
-        using var transaction = await connection.BeginTransactionAsync();
+        using var propia = transaccion == null ? await _context.CreateConnectionAsync() : null;
+        using var transaccionPropia = propia == null ? null : await propia.BeginTransactionAsync();
+        var transaction = transaccion ?? transaccionPropia!;
+        var connection = transaction.Connection;
 
         try
         {
@@ -184,12 +187,12 @@ public class InventarioRepository : IInventarioRepository
                 await cmdUpdate.ExecuteNonQueryAsync();
             }
 
-            await transaction.CommitAsync();
+            if (transaccionPropia != null) await transaction.CommitAsync();
             return true;
         }
         catch
         {
-            await transaction.RollbackAsync();
+            if (transaccionPropia != null) await transaction.RollbackAsync();
             throw;
         }
     }
@@ -242,14 +245,17 @@ public class InventarioRepository : IInventarioRepository
     public async Task<bool> InsertarMovimientoDesdeCloudAsync(string codigo, string tipo, decimal cantidad, decimal? costo, string? observaciones)
     {
         using var connection = await _context.CreateConnectionAsync();
+        // Todo el movimiento en una transacción: si un paso falla no queda nada escrito
+        using var transaction = await connection.BeginTransactionAsync();
 
-        // 1. Buscar producto por código
+        // 1. Buscar producto por código (bloqueado hasta el commit: nadie cambia la existencia entre la lectura y la escritura)
         const string sqlProducto = @"
             SELECT FIRST 1 ID, DINVENTARIO, PCOSTO
             FROM PRODUCTOS
-            WHERE CODIGO = @Codigo AND ELIMINADO_EN IS NULL";
+            WHERE CODIGO = @Codigo AND ELIMINADO_EN IS NULL
+            WITH LOCK";
 
-        using var cmdProducto = new FbCommand(sqlProducto, connection);
+        using var cmdProducto = new FbCommand(sqlProducto, connection, transaction);
         cmdProducto.Parameters.AddWithValue("@Codigo", codigo);
 
         using var readerProducto = await cmdProducto.ExecuteReaderAsync();
@@ -294,7 +300,7 @@ public class InventarioRepository : IInventarioRepository
                 AlmacenId = DefaultAlmacenId
                 // CajaId y UsuarioId se asignarán en CrearReciboAsync si son null
             };
-            var reciboId = await CrearReciboAsync(recibo);
+            var reciboId = await CrearReciboAsync(recibo, transaction);
 
             var historialEntrada = new InventarioHistorial
             {
@@ -309,7 +315,7 @@ public class InventarioRepository : IInventarioRepository
                 AlmacenId = DefaultAlmacenId,
                 VentaPorKit = false
             };
-            await CrearHistorialAsync(historialEntrada);
+            await CrearHistorialAsync(historialEntrada, transaction);
         }
         else
         {
@@ -325,7 +331,7 @@ public class InventarioRepository : IInventarioRepository
                 Descripcion = codigo,
                 Motivo = descripcion
             };
-            var ajusteId = await CrearAjusteAsync(ajuste);
+            var ajusteId = await CrearAjusteAsync(ajuste, transaction);
 
             var historialAjuste = new InventarioHistorial
             {
@@ -340,11 +346,12 @@ public class InventarioRepository : IInventarioRepository
                 AlmacenId = DefaultAlmacenId,
                 VentaPorKit = false
             };
-            await CrearHistorialAsync(historialAjuste);
+            await CrearHistorialAsync(historialAjuste, transaction);
         }
 
         // 4. Actualizar inventario del producto
-        await ActualizarInventarioProductoAsync(productoId, inventarioNuevo);
+        await ActualizarInventarioProductoAsync(productoId, inventarioNuevo, DefaultAlmacenId, transaction);
+        await transaction.CommitAsync();
 
         _logger.LogInformation("Movimiento cloud aplicado: {Codigo} {Tipo} {Cantidad}, Inventario: {Anterior} -> {Nuevo}",
             codigo, tipo, cantidad, inventarioActual, inventarioNuevo);
