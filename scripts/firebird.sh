@@ -30,6 +30,6 @@ if [ "${2:-}" = "--recreate" ] && [ -f "$DB" ]; then
 fi
 if [ ! -f "$DB" ]; then
   echo "CREATE DATABASE 'localhost:$DB' USER 'SYSDBA' PASSWORD '$PASSWORD' DEFAULT CHARACTER SET ISO8859_1;" | isql-fb -q
-  isql-fb -q -user SYSDBA -password "$PASSWORD" -i 001_WelneRio/src/Database/schema.sql "localhost:$DB"
+  isql-fb -q -user SYSDBA -password "$PASSWORD" -i WelneRio/src/Database/schema.sql "localhost:$DB"
   echo "Base de datos creada: $DB"
 fi

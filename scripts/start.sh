@@ -3,5 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 bash scripts/firebird.sh /var/lib/firebird/3.0/data/stockid.fdb
-cd 001_WelneRio/src
+cd WelneRio/src
 exec dotnet run
