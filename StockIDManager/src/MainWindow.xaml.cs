@@ -16,8 +16,7 @@ using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 using WpfBrush = System.Windows.Media.Brush;
-using NewtonJson = Newtonsoft.Json.JsonConvert;
-using DebugProcess = System.Diagnostics.Process;
+using Newtonsoft.Json;
 
 namespace WelneRio.Manager
 {
@@ -38,7 +37,7 @@ namespace WelneRio.Manager
         private DateTime _lastSyncCheck = DateTime.MinValue;
         private WinForms.NotifyIcon? _notifyIcon;
         private bool _isExiting = false;
-        private DebugProcess? _apiProcess;
+        private Process? _apiProcess;
         private string? _cloudToken;
         private string? _cloudSelectedApiKey;
 
@@ -198,7 +197,7 @@ namespace WelneRio.Manager
 
             try
             {
-                var exePath = DebugProcess.GetCurrentProcess().MainModule?.FileName;
+                var exePath = Process.GetCurrentProcess().MainModule?.FileName;
                 System.Drawing.Icon? icon = null;
                 if (!string.IsNullOrEmpty(exePath) && File.Exists(exePath))
                 {
@@ -445,7 +444,7 @@ namespace WelneRio.Manager
                 // Migrar del nombre viejo al nuevo
                 if (oldValue != null && value == null)
                 {
-                    var currentExePath = DebugProcess.GetCurrentProcess().MainModule?.FileName;
+                    var currentExePath = Process.GetCurrentProcess().MainModule?.FileName;
                     if (currentExePath != null)
                     {
                         key?.SetValue(StartupValueName, $"\"{currentExePath}\"");
@@ -535,7 +534,7 @@ namespace WelneRio.Manager
             catch
             {
                 // Servicio no existe, verificar si hay proceso de consola
-                return DebugProcess.GetProcessesByName(ServiceName).Length > 0;
+                return Process.GetProcessesByName(ServiceName).Length > 0;
             }
         }
 
@@ -788,7 +787,7 @@ namespace WelneRio.Manager
 
                 if (AutoStartToggle.IsChecked == true)
                 {
-                    var exePath = DebugProcess.GetCurrentProcess().MainModule?.FileName;
+                    var exePath = Process.GetCurrentProcess().MainModule?.FileName;
                     if (exePath != null && File.Exists(exePath))
                     {
                         key.SetValue(StartupValueName, $"\"{exePath}\"");
@@ -797,7 +796,7 @@ namespace WelneRio.Manager
                         // Configurar servicio para inicio automático (inicia al boot)
                         try
                         {
-                            var scProcess = new DebugProcess
+                            var scProcess = new Process
                             {
                                 StartInfo = new ProcessStartInfo
                                 {
@@ -921,13 +920,13 @@ namespace WelneRio.Manager
                 if (File.Exists(_apiExePath))
                 {
                     // Primero matar proceso existente si hay uno
-                    var existingProcs = DebugProcess.GetProcessesByName(ServiceName);
+                    var existingProcs = Process.GetProcessesByName(ServiceName);
                     foreach (var proc in existingProcs)
                     {
                         try { proc.Kill(); await Task.Run(() => proc.WaitForExit(3000)); } catch { }
                     }
 
-                    _apiProcess = new DebugProcess
+                    _apiProcess = new Process
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -1019,7 +1018,7 @@ namespace WelneRio.Manager
             }
 
             // Fallback: buscar y matar cualquier proceso con nombre del servicio
-            var processes = DebugProcess.GetProcessesByName(ServiceName);
+            var processes = Process.GetProcessesByName(ServiceName);
             foreach (var process in processes)
             {
                 try
@@ -1103,7 +1102,7 @@ namespace WelneRio.Manager
             try
             {
                 var loginData = new { email, password };
-                var json = NewtonJson.SerializeObject(loginData);
+                var json = JsonConvert.SerializeObject(loginData);
                 var content = new StringContent(json, System.Text.Encoding.UTF8, "application/json");
 
                 var response = await _httpClient.PostAsync($"{cloudUrl}/api/auth/login", content);
@@ -1113,7 +1112,7 @@ namespace WelneRio.Manager
                 {
                     try
                     {
-                        var err = NewtonJson.DeserializeObject<CloudApiResponse<object>>(responseBody);
+                        var err = JsonConvert.DeserializeObject<CloudApiResponse<object>>(responseBody);
                         ShowCloudLoginError(err?.Message ?? $"Error {(int)response.StatusCode}");
                     }
                     catch
@@ -1123,7 +1122,7 @@ namespace WelneRio.Manager
                     return;
                 }
 
-                var result = NewtonJson.DeserializeObject<CloudApiResponse<CloudAuthResponse>>(responseBody);
+                var result = JsonConvert.DeserializeObject<CloudApiResponse<CloudAuthResponse>>(responseBody);
                 if (result?.Success != true || result.Data == null)
                 {
                     ShowCloudLoginError(result?.Message ?? "Respuesta inesperada del servidor");
@@ -1273,7 +1272,7 @@ namespace WelneRio.Manager
 
             try
             {
-                var bodyJson = NewtonJson.SerializeObject(new { nombre });
+                var bodyJson = JsonConvert.SerializeObject(new { nombre });
                 var request = new HttpRequestMessage(HttpMethod.Post, $"{cloudUrl}/api/sucursales")
                 {
                     Content = new StringContent(bodyJson, System.Text.Encoding.UTF8, "application/json")
@@ -1287,7 +1286,7 @@ namespace WelneRio.Manager
                 {
                     try
                     {
-                        var err = NewtonJson.DeserializeObject<CloudApiResponse<object>>(responseBody);
+                        var err = JsonConvert.DeserializeObject<CloudApiResponse<object>>(responseBody);
                         MessageBox.Show(err?.Message ?? $"Error {(int)response.StatusCode}", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                     catch
@@ -1297,7 +1296,7 @@ namespace WelneRio.Manager
                     return;
                 }
 
-                var result = NewtonJson.DeserializeObject<CloudApiResponse<CloudSucursalResponse>>(responseBody);
+                var result = JsonConvert.DeserializeObject<CloudApiResponse<CloudSucursalResponse>>(responseBody);
                 if (result?.Success == true && result.Data != null)
                 {
                     // Refresh the combo and select the new branch
@@ -1340,7 +1339,7 @@ namespace WelneRio.Manager
                 if (response.IsSuccessStatusCode)
                 {
                     var body = await response.Content.ReadAsStringAsync();
-                    var result = NewtonJson.DeserializeObject<CloudApiResponse<List<CloudSucursalInfo>>>(body);
+                    var result = JsonConvert.DeserializeObject<CloudApiResponse<List<CloudSucursalInfo>>>(body);
                     if (result?.Success == true && result.Data != null)
                     {
                         CloudSucursalCombo.ItemsSource = result.Data;
@@ -1606,7 +1605,7 @@ namespace WelneRio.Manager
         {
             try
             {
-                DebugProcess.Start(new System.Diagnostics.ProcessStartInfo
+                Process.Start(new ProcessStartInfo
                 {
                     FileName = url,
                     UseShellExecute = true
