@@ -2,7 +2,7 @@ using WelneRio.Data.Repositories;
 
 namespace WelneRio.CloudAgent.Jobs;
 
- /// <summary>
+/// <summary>
 /// Job que descarga movimientos pendientes del cloud y los aplica en Eleventa local.
 /// </summary>
 public class MovementPullJob

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Options;
 
 namespace WelneRio.CloudAgent.Jobs;
 
- /// <summary>
+/// <summary>
 /// Job de sincronización de productos:
 /// 1. Procesa cola (triggers) — cambios puntuales con prioridad
 /// 2. Full scan periódico — catch-up cada N minutos comparando hashes
@@ -41,7 +41,6 @@ public class ProductSyncJob
 
     public async Task ExecuteAsync(CancellationToken ct)
     {
-
         // 1. Procesar cola de cambios (prioridad)
         var queuedChanges = await SyncFromQueueAsync(ct);
 
@@ -98,8 +97,7 @@ public class ProductSyncJob
             }
 
             var item = BuildBatchItem(producto, departamentos, proveedores);
-            var hashInput = BuildHashInput(item);
-            var hash = ComputeHash(hashInput);
+            var hash = ComputeHash(BuildHashInput(item));
 
             _stateDb.HasHashChanged(codigo, hash); // This updates hash automatically
 
@@ -154,8 +152,7 @@ public class ProductSyncJob
 
                 activeCodes.Add(codigo);
                 var item = BuildBatchItem(p, departamentos, proveedores);
-                var hashInput = BuildHashInput(item);
-                var hash = ComputeHash(hashInput);
+                var hash = ComputeHash(BuildHashInput(item));
 
                 if (_stateDb.GetHash(codigo) != hash)
                 {

@@ -193,7 +193,7 @@ public class SyncStateDb : IDisposable
     {
         lock (_lock)
         {
-            var existing = new List<string>();
+            var toRemove = new List<string>();
             using (var cmd = _conn.CreateCommand())
             {
                 cmd.CommandText = "SELECT codigo FROM product_hashes";
@@ -201,13 +201,13 @@ public class SyncStateDb : IDisposable
                 while (reader.Read())
                 {
                     var codigo = reader.GetString(0);
-                    if (!activeCodes.Contains(codigo)) existing.Add(codigo);
+                    if (!activeCodes.Contains(codigo)) toRemove.Add(codigo);
                 }
             }
 
-            if (existing.Count == 0) return;
+            if (toRemove.Count == 0) return;
             using var tx = _conn.BeginTransaction();
-            foreach (var codigo in existing)
+            foreach (var codigo in toRemove)
             {
                 using var del = _conn.CreateCommand();
                 del.CommandText = "DELETE FROM product_hashes WHERE codigo = @codigo";

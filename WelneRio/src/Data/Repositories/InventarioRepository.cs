@@ -180,11 +180,11 @@ public class InventarioRepository : IInventarioRepository
             else
             {
                 const string sqlInsert = "INSERT INTO INVENTARIO_BALANCES (PRODUCTO_ID, CANTIDAD_ACTUAL, ALMACEN_ID) VALUES (@ProductoId, @CantidadActual, @AlmacenId)";
-                using var cmdUpdate = new FbCommand(sqlInsert, connection, transaction);
-                cmdUpdate.Parameters.AddWithValue("@ProductoId", productoId);
-                cmdUpdate.Parameters.AddWithValue("@CantidadActual", nuevoInventario);
-                cmdUpdate.Parameters.AddWithValue("@AlmacenId", almacenId);
-                await cmdUpdate.ExecuteNonQueryAsync();
+                using var cmdInsert = new FbCommand(sqlInsert, connection, transaction);
+                cmdInsert.Parameters.AddWithValue("@ProductoId", productoId);
+                cmdInsert.Parameters.AddWithValue("@CantidadActual", nuevoInventario);
+                cmdInsert.Parameters.AddWithValue("@AlmacenId", almacenId);
+                await cmdInsert.ExecuteNonQueryAsync();
             }
 
             if (transaccionPropia != null) await transaction.CommitAsync();
@@ -240,7 +240,7 @@ public class InventarioRepository : IInventarioRepository
     }
 
     /// <summary>
-    /// Insertar movimiento de inventario desde cloud (Brazo Izquierdo)
+    /// Insertar movimiento de inventario desde cloud
     /// </summary>
     public async Task<bool> InsertarMovimientoDesdeCloudAsync(string codigo, string tipo, decimal cantidad, decimal? costo, string? observaciones)
     {

@@ -652,20 +652,20 @@ public class VentasRepository : IVentasRepository
             using var reader = await command.ExecuteReaderAsync();
             while (await reader.ReadAsync())
             {
-                var cantOrdinal = reader.GetValue(reader.GetOrdinal("CANTIDAD_TOTAL"));
-                var diasOrdinal = reader.GetValue(reader.GetOrdinal("DIAS_CON_VENTAS"));
-                var existOrdinal = reader.GetValue(reader.GetOrdinal("EXISTENCIA_ACTUAL"));
-                var minOrdinal = reader.GetValue(reader.GetOrdinal("INV_MINIMO"));
-                var maxOrdinal = reader.GetValue(reader.GetOrdinal("INV_MAXIMO"));
+                var cantidadTotal = reader.GetValue(reader.GetOrdinal("CANTIDAD_TOTAL"));
+                var diasConVentas = reader.GetValue(reader.GetOrdinal("DIAS_CON_VENTAS"));
+                var existencia = reader.GetValue(reader.GetOrdinal("EXISTENCIA_ACTUAL"));
+                var minimo = reader.GetValue(reader.GetOrdinal("INV_MINIMO"));
+                var maximo = reader.GetValue(reader.GetOrdinal("INV_MAXIMO"));
 
                 resultado.Add((
                     GetStringSafe(reader, "PRODUCTO_CODIGO")?.Trim() ?? "",
                     GetStringSafe(reader, "PRODUCTO_NOMBRE")?.Trim() ?? "",
-                    cantOrdinal is DBNull ? 0.0 : Convert.ToDouble(cantOrdinal),
-                    diasOrdinal is DBNull ? 0 : Convert.ToInt32(diasOrdinal),
-                    existOrdinal is DBNull ? 0.0 : Convert.ToDouble(existOrdinal),
-                    minOrdinal is DBNull ? 0.0 : Convert.ToDouble(minOrdinal),
-                    maxOrdinal is DBNull ? 0.0 : Convert.ToDouble(maxOrdinal),
+                    cantidadTotal is DBNull ? 0.0 : Convert.ToDouble(cantidadTotal),
+                    diasConVentas is DBNull ? 0 : Convert.ToInt32(diasConVentas),
+                    existencia is DBNull ? 0.0 : Convert.ToDouble(existencia),
+                    minimo is DBNull ? 0.0 : Convert.ToDouble(minimo),
+                    maximo is DBNull ? 0.0 : Convert.ToDouble(maximo),
                     GetDecimalSafe(reader, "COSTO"),
                     GetIntNullable(reader, "DEPARTAMENTO_ID"),
                     GetIntNullable(reader, "PROVEEDOR_ID"),

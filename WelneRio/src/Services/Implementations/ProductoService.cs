@@ -262,8 +262,8 @@ namespace WelneRio.Services.Implementations
             try
             {
                 var hasta = DateTime.Now;
-                var desde = hasta.AddDays(-30); // Últimos 30 días para calcular velocidad base
                 const double diasPeriodo = 30.0;
+                var desde = hasta.AddDays(-diasPeriodo); // Últimos 30 días para calcular velocidad base
 
                 // Obtener consumo de los últimos 30 días
                 var consumoData = await _ventasRepository.GetConsumoProductosAsync(desde, hasta, 500);

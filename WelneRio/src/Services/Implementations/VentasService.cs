@@ -261,10 +261,10 @@ namespace WelneRio.Services.Implementations
             try
             {
                 var rangoTotal = hasta.Date - desde.Date;
-                var diasRange = rangoTotal.Days + 1;
+                var diasRango = rangoTotal.Days + 1;
 
                 // Determinar período según los días seleccionados
-                string periodo = diasRange <= 1 ? "dia" : diasRange <= 7 ? "semana" : "mes";
+                string periodo = diasRango <= 1 ? "dia" : diasRango <= 7 ? "semana" : "mes";
 
                 // Obtener resumen del rango seleccionado
                 var resumenRango = await _ventasRepository.GetResumenRangoAsync(desde, hasta);
@@ -334,7 +334,7 @@ namespace WelneRio.Services.Implementations
 
                 // 5. Ventas por hora (rango completo para semana/mes)
                 List<(int Hora, decimal TotalVentas, int NumeroTickets)> ventasPorHoraRaw;
-                if (diasRange <= 1)
+                if (diasRango <= 1)
                 {
                     ventasPorHoraRaw = await _ventasRepository.GetVentasPorHoraAsync(desde.Date);
                 }
