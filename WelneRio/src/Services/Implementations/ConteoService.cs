@@ -173,7 +173,7 @@ public class ConteoService : IConteoService
     }
 
     /// <summary>
-    /// Obtiene las diferencias de una sesión (OPTIMIZADO para SQLite)
+    /// Obtiene las diferencias de una sesión
     /// </summary>
     public async Task<ApiResponse<DiferenciasConteoResponse>> GetDiferenciasAsync(int sesionId)
     {
@@ -184,7 +184,7 @@ public class ConteoService : IConteoService
             return ApiResponse<DiferenciasConteoResponse>.Error("Sesión de conteo no encontrada");
         }
 
-        // Refrescar existencias del sistema para cada item (OPTIMIZADO), solo con la sesión abierta:
+        // Refrescar existencias del sistema para cada item (una consulta para todos), solo con la sesión abierta:
         // una sesión cerrada o aplicada conserva las diferencias que registró
         if (sesion.Estado == EstadoConteo.Abierta)
         {
@@ -200,7 +200,7 @@ public class ConteoService : IConteoService
                 }
             }
 
-            // Guardar cambios en la BD
+            // Guardar cambios en conteos.json
             await _conteoRepository.UpdateSesionAsync(sesion);
         }
 
