@@ -15,7 +15,6 @@ using WinForms = System.Windows.Forms;
 using WpfColor = System.Windows.Media.Color;
 using WpfColorConverter = System.Windows.Media.ColorConverter;
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
-using WpfBrush = System.Windows.Media.Brush;
 using Newtonsoft.Json;
 
 namespace WelneRio.Manager
