@@ -42,7 +42,8 @@ public class CloudFixture : IAsyncLifetime
     {
         // Estado del agente desde cero: la primera conexión hace la sincronización inicial
         SqliteConnection.ClearAllPools();
-        File.Delete(Path.Combine(AppContext.BaseDirectory, "data", "cloud-sync.db"));
+        var estado = Path.Combine(AppContext.BaseDirectory, "data", "cloud-sync.db");
+        if (File.Exists(estado)) File.Delete(estado); // la carpeta data/ puede no existir aún
 
         var login = await Portal.PostJsonAsync("/api/auth/login", new { email = "admin@tienda.local", password = "portal-demo" });
         Portal.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login["data"]!["token"]!.GetValue<string>());
