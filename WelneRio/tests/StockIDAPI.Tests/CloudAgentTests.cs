@@ -193,19 +193,36 @@ public class CloudAgentTests : IClassFixture<CloudFixture>
             ("@C", codigo));
         var estado = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
 
-        // Dos full scans con su propio estado: el primero con el cloud caído, el segundo con el stand-in
-        async Task FullScanAsync(string cloudUrl)
+        // Dos full scans con su propio estado: el primero con el cloud caído (lotes de uno), el segundo con el stand-in
+        async Task FullScanAsync(string cloudUrl, string lote, HttpMessageHandler? red = null)
         {
-            using var api = new ApiFactory { Settings = { ["Cloud:CloudUrl"] = cloudUrl, ["Cloud:MaxRetries"] = "1" } };
-            using var agente = api.WithWebHostBuilder(b => b.ConfigureTestServices(s => s.AddSingleton(new SyncStateDb(estado, true))));
+            using var api = new ApiFactory { Settings = { ["Cloud:CloudUrl"] = cloudUrl, ["Cloud:MaxRetries"] = "1", ["Cloud:BatchSize"] = lote } };
+            using var agente = api.WithWebHostBuilder(b => b.ConfigureTestServices(s =>
+            {
+                s.AddSingleton(new SyncStateDb(estado, true));
+                if (red != null) s.AddHttpClient<CloudApiClient>().ConfigurePrimaryHttpMessageHandler(() => red);
+            }));
             using var scope = agente.Services.CreateScope();
             scope.ServiceProvider.GetRequiredService<SyncStateDb>().SetState("LastProductFullScan", ""); // el full scan toca ya
             await scope.ServiceProvider.GetRequiredService<ProductSyncJob>().ExecuteAsync(CancellationToken.None);
         }
-        await FullScanAsync("http://127.0.0.1:1");
-        await FullScanAsync(CloudFixture.CloudUrl);
+        var caida = new NubeCaida();
+        await FullScanAsync("http://127.0.0.1:1", "1", caida);
+        Assert.Equal(1, caida.Envios); // el primer lote fallido corta el scan
+        await FullScanAsync(CloudFixture.CloudUrl, "500");
 
         Assert.NotNull(Producto(await _nube.SucursalAsync(), codigo));
+    }
+
+    private class NubeCaida : HttpMessageHandler
+    {
+        public int Envios;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            Envios++;
+            return Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
+        }
     }
 
     [Fact]

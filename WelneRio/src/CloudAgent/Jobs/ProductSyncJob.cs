@@ -163,7 +163,7 @@ public class ProductSyncJob
                 if (pendingBatch.Count >= batchSize)
                 {
                     if (!await SendBatchAsync(pendingBatch, ct))
-                        break;
+                        return totalChanged; // El cloud falló: el siguiente scan reenvía lo que falta
                     pendingBatch.Clear();
                 }
             }
