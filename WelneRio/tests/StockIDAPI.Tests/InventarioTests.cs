@@ -44,6 +44,22 @@ public class InventarioTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task Entradas_y_ajustes_simultaneos_no_repiten_folio()
+    {
+        var codigos = new List<string>();
+        for (var i = 0; i < 16; i++)
+            codigos.Add(await _cliente.CrearProductoAsync(inventario: 10));
+
+        // Cada petición con su producto: solo comparten el folio
+        var respuestas = await Task.WhenAll(codigos.Select((codigo, i) => i % 2 == 0
+            ? _cliente.PostJsonAsync("/api/inventario/entrada", new { codigo, cantidad = 1 })
+            : _cliente.PostJsonAsync("/api/inventario/ajuste", new { codigo, cantidad = -1, motivo = "Merma" })));
+
+        var folios = respuestas.Select(r => r["message"]!.GetValue<string>().Split(" procesad")[0]).ToList(); // "Recepción #N", "Ajuste #N"
+        Assert.Equal(folios.Count, folios.Distinct().Count());
+    }
+
+    [Fact]
     public async Task Lote_reporta_exitosos_y_fallidos_y_respeta_limites()
     {
         var codigo = await _cliente.CrearProductoAsync(inventario: 10);

@@ -17,6 +17,9 @@ public class InventarioRepository : IInventarioRepository
     private readonly int DefaultCajaId;
     private readonly int DefaultUsuarioId;
     private const int DefaultAlmacenId = 1; // Standard Eleventa Warehouse
+    // Último folio entregado: dos movimientos simultáneos leen el mismo MAX antes de insertar
+    private static readonly object FolioLock = new();
+    private static int _ultimoFolioRecibo, _ultimoFolioAjuste;
 
     /// <summary>
     /// Constructor
@@ -39,7 +42,7 @@ public class InventarioRepository : IInventarioRepository
 
         using var command = new FbCommand(sql, connection);
         var result = await command.ExecuteScalarAsync();
-        return Convert.ToInt32(result);
+        lock (FolioLock) return _ultimoFolioRecibo = Math.Max(Convert.ToInt32(result), _ultimoFolioRecibo + 1);
     }
 
     /// <summary>
@@ -52,7 +55,7 @@ public class InventarioRepository : IInventarioRepository
 
         using var command = new FbCommand(sql, connection);
         var result = await command.ExecuteScalarAsync();
-        return Convert.ToInt32(result);
+        lock (FolioLock) return _ultimoFolioAjuste = Math.Max(Convert.ToInt32(result), _ultimoFolioAjuste + 1);
     }
 
     /// <summary>
