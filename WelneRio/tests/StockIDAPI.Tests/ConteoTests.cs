@@ -57,6 +57,20 @@ public class ConteoTests : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task Item_recontado_despues_de_aplicarlo_se_aplica_otra_vez()
+    {
+        var codigo = await _cliente.CrearProductoAsync(inventario: 10);
+        var id = await CrearSesionAsync("Conteo por partes");
+        var item = (await _cliente.PostJsonAsync($"/api/conteo/{id}/items", new { codigoBarras = codigo, cantidadFisica = 8 }))["data"]!;
+        await _cliente.PostJsonAsync($"/api/conteo/{id}/aplicar", new { aplicarTodo = false, itemIds = new[] { item["id"]!.GetValue<int>() } });
+        Assert.Equal(8, await _cliente.InventarioAsync(codigo));
+
+        await _cliente.PostJsonAsync($"/api/conteo/{id}/items", new { codigoBarras = codigo, cantidadFisica = 7 });
+        await _cliente.PostJsonAsync($"/api/conteo/{id}/aplicar", new { aplicarTodo = true });
+        Assert.Equal(7, await _cliente.InventarioAsync(codigo));
+    }
+
+    [Fact]
     public async Task Sesion_cancelada_no_se_aplica()
     {
         var codigo = await _cliente.CrearProductoAsync(inventario: 10);

@@ -121,6 +121,7 @@ public class ConteoService : IConteoService
             itemExistente.CantidadSistema = (decimal)existenciaReal;
             itemExistente.CostoUnitario = producto.Costo;
             itemExistente.FechaConteo = DateTime.Now;
+            itemExistente.Aplicado = false; // La nueva diferencia está por aplicar
             item = await _conteoRepository.UpdateItemAsync(sesionId, itemExistente);
         }
         else
