@@ -254,7 +254,7 @@ public class ProductoRepository : IProductoRepository
 
             // Build dynamic SET clause based on what's provided
             var setClauses = new List<string>();
-            var command = new FbCommand { Connection = connection };
+            await using var command = new FbCommand { Connection = connection };
 
             if (costo.HasValue)
             {
