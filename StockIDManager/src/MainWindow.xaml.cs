@@ -31,9 +31,10 @@ namespace WelneRio.Manager
         private readonly string _configPath;
         private readonly string _apiExePath;
         private int _syncCountToday;
+        private DateTime _syncCountDay = DateTime.Today;
         private string _currentPort = "5000";
         private readonly List<string> _logEntries = new();
-        private DateTime _lastSyncCheck = DateTime.MinValue;
+        private DateTime _lastSyncCheck = DateTime.Now;
         private WinForms.NotifyIcon? _notifyIcon;
         private bool _isExiting = false;
         private Process? _apiProcess;
@@ -672,6 +673,11 @@ namespace WelneRio.Manager
             {
                 var response = await _httpClient.GetStringAsync($"http://localhost:{_currentPort}/api/inventario/historial?limite=10");
                 var historial = JArray.Parse(response);
+                if (_syncCountDay != DateTime.Today)
+                {
+                    _syncCountDay = DateTime.Today;
+                    _syncCountToday = 0;
+                }
 
                 foreach (var item in historial)
                 {
@@ -801,8 +807,8 @@ namespace WelneRio.Manager
                                 {
                                     FileName = "sc.exe",
                                     Arguments = "config StockIDAPI start= auto",
-                                    UseShellExecute = false,
-                                    CreateNoWindow = true,
+                                    UseShellExecute = true,
+                                    WindowStyle = ProcessWindowStyle.Hidden,
                                     Verb = "runas"
                                 }
                             };
@@ -910,10 +916,10 @@ namespace WelneRio.Manager
                 if (sc.Status != ServiceControllerStatus.Running)
                 {
                     sc.Start();
-                    sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+                    await Task.Run(() => sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30)));
                 }
             }
-            catch (InvalidOperationException)
+            catch (InvalidOperationException ex) when (ex.InnerException is System.ComponentModel.Win32Exception { NativeErrorCode: 1060 })
             {
                 // Servicio no existe, iniciar como proceso de consola
                 if (File.Exists(_apiExePath))
@@ -988,7 +994,7 @@ namespace WelneRio.Manager
                 if (status == ServiceControllerStatus.Running)
                 {
                     sc.Stop();
-                    sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+                    await Task.Run(() => sc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30)));
                     stoppedAsService = true;
                     AddLogEntry("API detenida (servicio Windows)");
                 }
@@ -1001,6 +1007,7 @@ namespace WelneRio.Manager
             if (stoppedAsService) return;
 
             // Detener proceso embebido específico si existe
+            var stoppedEmbedded = false;
             if (_apiProcess != null && !_apiProcess.HasExited)
             {
                 try
@@ -1008,6 +1015,7 @@ namespace WelneRio.Manager
                     _apiProcess.Kill(true); // true = incluir procesos hijos
                     await Task.Run(() => _apiProcess.WaitForExit(5000));
                     AddLogEntry("API detenida (proceso embebido)");
+                    stoppedEmbedded = true;
                 }
                 catch (Exception ex)
                 {
@@ -1032,7 +1040,7 @@ namespace WelneRio.Manager
                 }
             }
 
-            if (processes.Length == 0 && _apiProcess == null)
+            if (processes.Length == 0 && !stoppedEmbedded)
             {
                 AddLogEntry("No se encontró ningún proceso StockIDAPI activo");
             }
